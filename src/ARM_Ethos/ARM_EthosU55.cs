@@ -2260,11 +2260,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// A non-zero value locks, and while locked only writing 0 changes it. Example: with 5
         /// stored, writing 7 is ignored and writing 0 unlocks.
         /// </summary>
-        private void WriteLock(ulong value, ulong _)
+        private void WriteLock(ulong oldValue, ulong value)
         {
-            if(value == 0 || lockValue.Value == 0)
+            if(value != 0 && oldValue != 0)
             {
-                lockValue.Value = value;
+                lockValue.Value = oldValue;
             }
         }
 
