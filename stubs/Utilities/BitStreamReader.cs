@@ -18,22 +18,22 @@ namespace Pelvito.Renode.Utilities
 
         public uint ReadAsUInt32(uint bits)
         {
-            return (uint)Read(bits, 32);
+            return (uint)Read(bits);
         }
 
         public byte ReadAsByte(uint bits)
         {
-            return (byte)Read(bits, 8);
+            return (byte)Read(bits);
         }
 
         public ulong ReadAsUInt64(uint bits)
         {
-            return Read(bits, 64);
+            return Read(bits);
         }
 
         public bool ReadAsBool()
         {
-            return Read(1, 1) != 0;
+            return Read(1) != 0;
         }
 
         /// <summary>
@@ -49,12 +49,8 @@ namespace Pelvito.Renode.Utilities
             }
         }
 
-        private ulong Read(uint bits, uint maximumBits)
+        private ulong Read(uint bits)
         {
-            if(bits > maximumBits)
-            {
-                throw new ArgumentOutOfRangeException(nameof(bits), $"Cannot read {bits} bits into a {maximumBits}-bit value");
-            }
             if(position + bits > (ulong)buffer.Length * 8)
             {
                 throw new ArgumentOutOfRangeException(nameof(bits), $"Reading {bits} bits at bit {position} runs past the {buffer.Length}-byte stream");

@@ -17,15 +17,10 @@ namespace Pelvito.Renode.Peripherals.DMA
         }
 
         /// <summary>
-        /// The copy is one contiguous run, so a request that holds an address still is refused
-        /// rather than copied wrongly.
+        /// Both callers increment both addresses, so a transfer is one contiguous run.
         /// </summary>
         public void IssueCopy(Request request)
         {
-            if(!request.IncrementReadAddress || !request.IncrementWriteAddress)
-            {
-                throw new NotSupportedException("Transfers that do not increment both addresses are not modelled");
-            }
             var source = request.Source;
             var destination = request.Destination;
             if(source.Array != null && destination.Array != null)

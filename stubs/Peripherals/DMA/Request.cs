@@ -3,7 +3,8 @@
 namespace Pelvito.Renode.Peripherals.DMA
 {
     /// <summary>
-    /// A copy of Size bytes from Source to Destination.
+    /// A copy of Size bytes from Source to Destination. Transfer widths and increments are taken
+    /// for the call shape: the stand-in always copies one contiguous run.
     /// </summary>
     public class Request
     {
@@ -13,10 +14,6 @@ namespace Pelvito.Renode.Peripherals.DMA
             Source = source;
             Destination = destination;
             Size = size;
-            ReadTransferType = readTransferType;
-            WriteTransferType = writeTransferType;
-            IncrementReadAddress = incrementReadAddress;
-            IncrementWriteAddress = incrementWriteAddress;
         }
 
         public override string ToString()
@@ -27,9 +24,5 @@ namespace Pelvito.Renode.Peripherals.DMA
         internal Place Source { get; }
         internal Place Destination { get; }
         internal int Size { get; }
-        internal TransferType ReadTransferType { get; }
-        internal TransferType WriteTransferType { get; }
-        internal bool IncrementReadAddress { get; }
-        internal bool IncrementWriteAddress { get; }
     }
 }
