@@ -154,16 +154,14 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             address = 0;
             if(region < 0 || region >= RegionCount)
             {
-                this.ErrorLog("{0}: region {1} is out of range", description, region);
-                ParseError($"Invalid {description} region");
+                ParseError($"{description}: region {region} is out of range");
                 return false;
             }
 
             var regionBase = basePointers[2 * region].Value | (basePointers[2 * region + 1].Value << 32);
             if(offset > ulong.MaxValue - regionBase || (length > 0 && length - 1 > ulong.MaxValue - (regionBase + offset)))
             {
-                this.ErrorLog("{0}: offset 0x{1:X} and length 0x{2:X} in region {3} wrap the address space", description, offset, length, region);
-                ParseError($"Invalid {description} address");
+                ParseError($"{description}: offset 0x{offset:X} and length 0x{length:X} in region {region} wrap the address space");
                 return false;
             }
 
