@@ -73,10 +73,18 @@ namespace Pelvito.Peripherals.Tests
         public void Run(CommandStream stream, ulong queueAddress = QueueAddress)
         {
             var bytes = stream.ToArray();
-            Load(queueAddress, bytes);
+            Run(bytes, queueAddress, (uint)bytes.Length);
+        }
+
+        /// <summary>
+        /// The same with QSIZE chosen by the caller, for queues a test sizes wrongly on purpose.
+        /// </summary>
+        public void Run(byte[] queue, ulong queueAddress, uint queueSize)
+        {
+            Load(queueAddress, queue);
             Write(QueueBase0, (uint)queueAddress);
             Write(QueueBase1, (uint)(queueAddress >> 32));
-            Write(QueueSize, (uint)bytes.Length);
+            Write(QueueSize, queueSize);
             Write(Command, 1);
         }
 

@@ -194,17 +194,13 @@ namespace Pelvito.Peripherals.Tests
         }
 
         /// <summary>
-        /// Like NpuBench.Run, but with the queue address and QSIZE chosen by the caller.
+        /// Raw words, so a test can write encodings CommandStream does not build.
         /// </summary>
         private static void Start(NpuBench bench, int[] words, ulong queueAddress, uint queueSize)
         {
             var bytes = new byte[4 * words.Length];
             Buffer.BlockCopy(words, 0, bytes, 0, bytes.Length);
-            bench.Load(queueAddress, bytes);
-            bench.Write(NpuBench.QueueBase0, (uint)queueAddress);
-            bench.Write(NpuBench.QueueBase1, (uint)(queueAddress >> 32));
-            bench.Write(NpuBench.QueueSize, queueSize);
-            bench.Write(NpuBench.Command, 1);
+            bench.Run(bytes, queueAddress, queueSize);
         }
 
         private const uint ClearIrq = 1 << 1;
