@@ -186,6 +186,26 @@ namespace Pelvito.Peripherals.Tests
             Assert.Equal(new[] { first, second }, Ofm(bench, 2));
         }
 
+        /// <summary>
+        /// SHL narrows to the input width with the IFM's sign, so a negative result survives the
+        /// clip to the OFM's range (ACTIVATION bit 12 clear) and 1000 << 3 stays as it was.
+        /// </summary>
+        [Theory]
+        [InlineData(1, 0x1, 0x1, new[] { -1, -2, -8, -3, -128, -16 }, new[] { 4, 6, 4, 5, 0, 3 }, new[] { -16, -128, -128, -96, -128, -128 })]
+        [InlineData(2, 0x5, 0x3, new[] { -1, -300, 1000, -32768 }, new[] { 4, 1, 3, 0 }, new[] { -16, -600, 8000, -32768 })]
+        public void ShlKeepsTheSignOfSignedInputs(int byteLength, int ifmPrecision, int ofmPrecision, int[] ifm, int[] shifts, int[] expected)
+        {
+            var clipMaximum = (1 << (8 * byteLength - 1)) - 1;
+            var bench = NewBench();
+            bench.Load(NpuBench.RamBase + IfmAt, Elements(byteLength, ifm));
+            bench.Load(NpuBench.RamBase + Ifm2At, Elements(byteLength, shifts));
+            bench.Run(Elementwise(1, 1, ifm.Length)
+                .Cmd0(SetIfmPrecision, ifmPrecision).Cmd0(SetIfm2Precision, ifmPrecision).Cmd0(SetOfmPrecision, GlobalScale | ofmPrecision)
+                .Cmd0(SetActivation, 0).Cmd0(SetActivationMin, -clipMaximum - 1).Cmd0(SetActivationMax, clipMaximum)
+                .Cmd0(OpElementwise, Shl));
+            Assert.Equal(Elements(byteLength, expected), Ofm(bench, expected.Length * byteLength));
+        }
+
         [Fact]
         public void DivisionTruncatesTowardZero()
         {
@@ -453,6 +473,16 @@ namespace Pelvito.Peripherals.Tests
             return (byte[])(System.Array)values;
         }
 
+        private static byte[] Elements(int byteLength, int[] values)
+        {
+            var bytes = new byte[byteLength * values.Length];
+            for(var i = 0; i < bytes.Length; i++)
+            {
+                bytes[i] = (byte)(values[i / byteLength] >> 8 * (i % byteLength));
+            }
+            return bytes;
+        }
+
         private static byte[] Sequence(byte first, int count)
         {
             var bytes = new byte[count];
@@ -488,6 +518,7 @@ namespace Pelvito.Peripherals.Tests
         private const int Mul = 0;
         private const int Add = 1;
         private const int Sub = 2;
+        private const int Shl = 9;
         private const int Div = 11;
         private const int CmpEq = 16;
         private const int CmpNe = 17;
@@ -513,6 +544,8 @@ namespace Pelvito.Peripherals.Tests
         private const int SetKernelWidthM1 = 0x120;
         private const int SetKernelHeightM1 = 0x121;
         private const int SetActivation = 0x125;
+        private const int SetActivationMin = 0x126;
+        private const int SetActivationMax = 0x127;
         private const int SetResizeXScaleNM1 = 0x12A;
         private const int SetResizeYScaleNM1 = 0x12B;
         private const int SetResizeXOffset = 0x12C;

@@ -784,9 +784,9 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                             rescaleMode = RescaleMode.None;
                             break;
                         case ElementwiseMode.Shl:
-                            // Shift in a 64-bit temporary, then mask to the input width.
+                            // Shift in a 64-bit temporary, then narrow to the input width, keeping the sign of a signed IFM.
                             shifted = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) << (int)(ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) & 31);
-                            result = ifmByteLength switch { 1 => (byte)shifted, 2 => (ushort)shifted, _ => (int)shifted };
+                            result = ifmByteLength switch { 1 => ifmSigned ? (sbyte)shifted : (byte)shifted, 2 => ifmSigned ? (short)shifted : (ushort)shifted, _ => (int)shifted };
                             rescaleMode = RescaleMode.None;
                             break;
                         case ElementwiseMode.Lsr:
