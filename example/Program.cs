@@ -33,7 +33,7 @@ namespace Pelvito.Example
             var dlm = new MappedMemory(machine, 0x1_0000);
             var systemMemory = new MappedMemory(machine, 0x40_0000, 0x1_0000);
             var localMemory = new AndesLocalMemory(machine, ilm, dlm, cpu, 0x0, 0x20_0000, systemMemory, eccEnabled: false, systemAddress: 0);
-            // Known to the bus, so the machine reset reaches them; the reset maps the windows.
+            // Known to the bus, so the machine reset reaches them.
             bus.Register(cpu, NullRegistrationPoint.Instance);
             bus.Register(localMemory, NullRegistrationPoint.Instance);
             machine.Reset();

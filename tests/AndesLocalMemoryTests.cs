@@ -100,10 +100,14 @@ namespace Pelvito.Peripherals.Tests
             Assert.NotNull(bus.WhatIsAt(InstructionBase));
         }
 
+        /// <summary>
+        /// The windows are mapped as EN reads from construction on, so the values written before
+        /// the first reset are there after it.
+        /// </summary>
         [Fact]
         public void ResetRestoresTheEnabledMapping()
         {
-            Build();
+            Build(reset: false);
             bus.WriteDoubleWord(InstructionBase, LocalValue);
             bus.WriteDoubleWord(DataBase, LocalValue);
             cpu.WriteCSR(Milmb, 0);
@@ -134,7 +138,7 @@ namespace Pelvito.Peripherals.Tests
             Assert.Same(intruder, bus.WhatIsAt(window).Peripheral);
         }
 
-        private void Build(int dataSize = WindowSize, bool ecc = false, bool withSystemMemory = true)
+        private void Build(int dataSize = WindowSize, bool ecc = false, bool withSystemMemory = true, bool reset = true)
         {
             machine = new Machine();
             bus = machine.SystemBus;
@@ -150,7 +154,10 @@ namespace Pelvito.Peripherals.Tests
             }
             bus.Register(cpu, NullRegistrationPoint.Instance);
             bus.Register(localMemory, NullRegistrationPoint.Instance);
-            machine.Reset();
+            if(reset)
+            {
+                machine.Reset();
+            }
         }
 
         private const int WindowSize = 0x1_0000;

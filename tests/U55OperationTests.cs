@@ -53,17 +53,26 @@ namespace Pelvito.Peripherals.Tests
         /// A 2x2 kernel over the 2x2x2 IFM (0,0)=[1,-8] (0,1)=[6,-2] (1,0)=[-3,5] (1,1)=[4,11],
         /// with OFM scale 1 and shift 2. Max: [6, 11]. Average: sums 8 and 6, 8/4 = 2 and
         /// 6/4 = 1.5 rounds away to 2. Reduce-sum adds the channels of each pixel, -7, 4, 2 and
-        /// 15, and only shifts: -1.75, 1, 0.5 and 3.75 round to -2, 1, 1 and 4.
+        /// 15, and only shifts: -1.75, 1, 0.5 and 3.75 round to -2, 1, 1 and 4. With OFM
+        /// precision bit 8 clear it takes bias 3 and shift 1 from the stream instead: -4, 7, 5
+        /// and 18 halve to -2, 4, 3 and 9.
         /// </summary>
         [Theory]
-        [InlineData(0, 1, 1, 2, new sbyte[] { 6, 11 })]
-        [InlineData(1, 1, 1, 2, new sbyte[] { 2, 2 })]
-        [InlineData(2, 2, 2, 1, new sbyte[] { -2, 1, 1, 4 })]
-        public void PoolMaxAverageAndReduceSum(int mode, int ofmWidth, int ofmHeight, int ofmDepth, sbyte[] expected)
+        [InlineData(0, 1, 1, 2, Int8 | GlobalScale, new sbyte[] { 6, 11 })]
+        [InlineData(1, 1, 1, 2, Int8 | GlobalScale, new sbyte[] { 2, 2 })]
+        [InlineData(2, 2, 2, 1, Int8 | GlobalScale, new sbyte[] { -2, 1, 1, 4 })]
+        [InlineData(2, 2, 2, 1, Int8, new sbyte[] { -2, 4, 3, 9 })]
+        public void PoolMaxAverageAndReduceSum(int mode, int ofmWidth, int ofmHeight, int ofmDepth, int ofmPrecision, sbyte[] expected)
         {
             var bench = Bench(Bytes(1, -8, 6, -2, -3, 5, 4, 11));
-            bench.Run(Setup((2, 2, 2), (ofmWidth, ofmHeight, ofmDepth))
+            var scales = new BitWriter();
+            scales.Write(3, 40);
+            scales.Write(7, 32);
+            scales.Write(1, 6);
+            bench.Load(DataBase + TableOffset, scales.ToArray());
+            bench.Run(Setup((2, 2, 2), (ofmWidth, ofmHeight, ofmDepth), Int8, ofmPrecision)
                 .Cmd0(SetKernelWidthM1, 1).Cmd0(SetKernelHeightM1, 1).Cmd1(SetOfmScale, 1, 2)
+                .Cmd0(SetScaleRegion, 1).Cmd1(SetScaleBase, TableOffset).Cmd1(SetScaleLength, 10)
                 .Cmd0(OpPool, mode).Stop());
 
             Assert.Equal(Done, bench.Status);
@@ -340,6 +349,7 @@ namespace Pelvito.Peripherals.Tests
         private const int SetActivation = 0x125;
         private const int SetActivationMin = 0x126;
         private const int SetActivationMax = 0x127;
+        private const int SetScaleRegion = 0x129;
         private const int SetAbStart = 0x12D;
         private const int SetDma0SrcRegion = 0x130;
         private const int SetDma0DstRegion = 0x131;
@@ -356,6 +366,8 @@ namespace Pelvito.Peripherals.Tests
         private const int SetOfmStrideX = 0x014;
         private const int SetOfmStrideY = 0x015;
         private const int SetOfmStrideC = 0x016;
+        private const int SetScaleBase = 0x022;
+        private const int SetScaleLength = 0x023;
         private const int SetOfmScale = 0x024;
         private const int SetOpaScale = 0x025;
         private const int SetOpbScale = 0x026;

@@ -1833,8 +1833,9 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 _ => throw new System.Diagnostics.UnreachableException()
             };
 
-            // The bias/scale stream is read only when normal rescaling uses per-channel values.
-            if(rescaleMode == RescaleMode.Normal && (commandRegisters.OfmPrecision & 0x0100) == 0
+            // The bias/scale stream is read only when normal or shift-only rescaling uses
+            // per-channel values.
+            if((rescaleMode == RescaleMode.Normal || rescaleMode == RescaleMode.ShiftOnly) && (commandRegisters.OfmPrecision & 0x0100) == 0
                 && !TryUpdateBiasScaleShiftStream())
             {
                 return false;

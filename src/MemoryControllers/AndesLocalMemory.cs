@@ -43,7 +43,8 @@ namespace Pelvito.Renode.Peripherals.MemoryControllers
             this.systemMemory = systemMemory;
             this.systemAddress = systemAddress;
             // The memories are added without an address. Only UpdateMapping places them, and the
-            // constructor calls it for neither window.
+            // constructor calls it for both windows once EN exists, so the bus matches EN before
+            // any reset.
             sysbus.Register(instructionMemory, NullRegistrationPoint.Instance);
             sysbus.Register(dataMemory, NullRegistrationPoint.Instance);
             if(systemMemory != null)
@@ -52,6 +53,8 @@ namespace Pelvito.Renode.Peripherals.MemoryControllers
             }
             instructionControl = DefineControl(instructionMemory, instructionAddress, eccEnabled, out instructionEnabled);
             dataControl = DefineControl(dataMemory, dataAddress, eccEnabled, out dataEnabled);
+            UpdateMapping(instructionAddress, instructionMemory, InstructionMemoryEnabled);
+            UpdateMapping(dataAddress, dataMemory, DataMemoryEnabled);
             cpu.RegisterCSR(0x7C0, instructionControl.Read, value => instructionControl.Write(0, value), "milmb");
             cpu.RegisterCSR(0x7C1, dataControl.Read, value => dataControl.Write(0, value), "mdlmb");
             cpu.AndesExtension.InstructionMemoryConfiguration = instructionConfiguration;
