@@ -207,10 +207,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// </summary>
         private bool IssueDmaTransfer()
         {
-            var isDma0SrcRegion = (commandRegisters.Dma0SrcRegion & 0x100) != 0;
+            var isIntDma0SrcRegion = (commandRegisters.Dma0SrcRegion & 0x100) != 0;
             var isIntDma0DstRegion = (commandRegisters.Dma0DstRegion & 0x100) != 0;
 
-            if(isDma0SrcRegion)
+            if(isIntDma0SrcRegion)
             {
                 ParseError("Internal DMA source is not supported on U55");
                 return false;
@@ -304,14 +304,14 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 return;
             }
 
-            uint cmd1PayloadOffset = 0;
+            uint lastAdvance = 0;
             var commandStream = this.sysbus.ReadBytes(QueueBaseAddress, (int)queueSize.Value);
 
             while(queueReadOffset.Value < (ulong)commandStream.Length)
             {
                 // The previous command's length is added at the top of the loop, so that continue
                 // advances correctly and QREAD points at the current command while it executes.
-                queueReadOffset.Value += cmd1PayloadOffset;
+                queueReadOffset.Value += lastAdvance;
 
                 // Once the stream has been consumed exactly, the loop ends and the missing stop is
                 // reported.
@@ -342,7 +342,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     return;
                 }
 
-                cmd1PayloadOffset = requiredLength;
+                lastAdvance = requiredLength;
 
                 // The opcode is in bits 0-9 and the parameter in bits 16-31.
                 var commandOpcode = BitHelper.GetValue(command, 0, 10);
@@ -743,12 +743,12 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         private bool TryReadFeatureMap(FeatureMap map, long width, long height, long depth, out FeatureMapTiles tiles)
         {
             tiles = null;
-            var (rowStride, columnStride, channelStride) = GetTensorStrides(map);
+            var (columnStride, rowStride, channelStride) = GetTensorStrides(map);
             var (tile0Width, tile0Height, _) = GetTensorDimensions(map);
             // NHCWB16 bricks need 16-byte alignment, while NHWC needs only element alignment.
             var alignment = IsNHCWB16Layout(map) ? 16 : GetElementByteLength(map);
 
-            if(columnStride % alignment != 0 || (IsNHCWB16Layout(map) ? channelStride : rowStride) % alignment != 0)
+            if(rowStride % alignment != 0 || (IsNHCWB16Layout(map) ? channelStride : columnStride) % alignment != 0)
             {
                 this.ErrorLog("{0} strides are not {1}-byte aligned", map, alignment);
                 return false;
@@ -859,13 +859,13 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// </summary>
         private long[] DecodeInputForReuseIfBeneficial(FeatureMapTiles input, double estimatedReads)
         {
-            var estimatedBytes = checked(input.Width * input.Height * input.Depth);
-            if(estimatedBytes <= 0 || estimatedBytes > 2097152 || estimatedReads <= estimatedBytes)
+            var elementCount = checked(input.Width * input.Height * input.Depth);
+            if(elementCount <= 0 || elementCount > 2097152 || estimatedReads <= elementCount)
             {
                 return null;
             }
 
-            var decoded = new long[(int)estimatedBytes];
+            var decoded = new long[(int)elementCount];
             var elementBytes = GetElementByteLength(input.Map);
             var signed = IsSigned(input.Map);
             var inputZeroPoint = GetZeroPoint(input.Map);
@@ -1010,24 +1010,24 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 return false;
             }
 
-            var (rowStride, columnStride, plainChannelStride) = GetTensorStrides(tiles.Map);
+            var (columnStride, rowStride, channelStride) = GetTensorStrides(tiles.Map);
 
             if(IsNHCWB16Layout(tiles.Map))
             {
                 // Bricks must be whole and back to back, so with more than one brick the channel
                 // stride must be Width x 16 elements.
                 if(tiles.Depth % 16 != 0
-                    || tiles.Depth > 16 && plainChannelStride != tiles.Width * 16 * elementBytes)
+                    || tiles.Depth > 16 && channelStride != tiles.Width * 16 * elementBytes)
                 {
                     return false;
                 }
             }
-            else if(tiles.Width > 1 && rowStride != channelBytes)
+            else if(tiles.Width > 1 && columnStride != channelBytes)
             {
                 return false;
             }
 
-            if(tiles.Height > 1 && columnStride != rowBytes)
+            if(tiles.Height > 1 && rowStride != rowBytes)
             {
                 return false;
             }
@@ -1769,10 +1769,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
             // Bits 3 and 4 double the tap spacing, and the kernel extent is divided by it.
             // Example: KernelWidthM1 4 with bit 3 set gives 4 / 2 + 1 = 3 taps.
-            var strideX0 = BitHelper.GetBits(commandRegisters.KernelStride)[3] ? 2 : 1;
-            var strideY0 = BitHelper.GetBits(commandRegisters.KernelStride)[4] ? 2 : 1;
-            var kernelWidth = commandRegisters.KernelWidthM1 / strideX0 + 1;
-            var kernelHeight = commandRegisters.KernelHeightM1 / strideY0 + 1;
+            var dilationX = BitHelper.GetBits(commandRegisters.KernelStride)[3] ? 2 : 1;
+            var dilationY = BitHelper.GetBits(commandRegisters.KernelStride)[4] ? 2 : 1;
+            var kernelWidth = commandRegisters.KernelWidthM1 / dilationX + 1;
+            var kernelHeight = commandRegisters.KernelHeightM1 / dilationY + 1;
             var (strideX, strideY) = GetKernelStrides();
 
             if(mode == PoolMode.ReduceSum)
@@ -1842,7 +1842,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
 
             this.Log(LogLevel.Debug, "POOL configuration: kernel={0}x{1}, stride={2}x{3}, dilation={4}x{5}, output={6}x{7}x{8}, pad={9},{10},{11},{12}, mode={13}",
-                kernelWidth, kernelHeight, strideX, strideY, strideX0, strideY0, ofmWidth, ofmHeight, ofmDepth, ifmPadTop, ifmPadLeft, ifmPadBottom, ifmPadRight, mode);
+                kernelWidth, kernelHeight, strideX, strideY, dilationX, dilationY, ofmWidth, ofmHeight, ofmDepth, ifmPadTop, ifmPadLeft, ifmPadBottom, ifmPadRight, mode);
 
             // Decoded input values (minus the input zero point) in NHWC order, shared across kernel taps.
             var reusableInput = mode != PoolMode.ReduceSum && upscale == IfmUpscaleMode.None && ifmDepth == ofmDepth
@@ -1877,8 +1877,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                             {
                                 for(int kernelX = 0; kernelX < kernelWidth; kernelX++)
                                 {
-                                    var inputColumn = -ifmPadLeft + column * strideX + kernelX * strideX0;
-                                    var inputRow = -ifmPadTop + row * strideY + kernelY * strideY0;
+                                    var inputColumn = -ifmPadLeft + column * strideX + kernelX * dilationX;
+                                    var inputRow = -ifmPadTop + row * strideY + kernelY * dilationY;
                                     var inputChannel = channel;
 
                                     // Taps in the padding are skipped and left out of validCount.
@@ -1936,22 +1936,22 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             var ofmHeight = commandRegisters.OfmHeightM1 + 1;
             var ofmWidth = commandRegisters.OfmWidthM1 + 1;
 
-            var (strideTimesX, strideTimesY) = GetKernelStrides();
-            var strideX = BitHelper.GetValue(commandRegisters.KernelStride, 4, 1) + 1;
-            var strideY = BitHelper.GetValue(commandRegisters.KernelStride, 3, 1) + 1;
+            var (strideX, strideY) = GetKernelStrides();
+            var dilationY = BitHelper.GetValue(commandRegisters.KernelStride, 4, 1) + 1;
+            var dilationX = BitHelper.GetValue(commandRegisters.KernelStride, 3, 1) + 1;
 
             var ifmPadTop = BitHelper.GetValue(commandRegisters.IfmPadTop, 0, 7);
             var ifmPadLeft = BitHelper.GetValue(commandRegisters.IfmPadLeft, 0, 7);
             var ifmPadBottom = BitHelper.GetValue(commandRegisters.IfmPadBottom, 0, 8);
             var ifmPadRight = BitHelper.GetValue(commandRegisters.IfmPadRight, 0, 8);
 
-            var horizontalPad = ifmPadTop + ifmPadBottom;
-            var verticalPad = ifmPadLeft + ifmPadRight;
+            var verticalPad = ifmPadTop + ifmPadBottom;
+            var horizontalPad = ifmPadLeft + ifmPadRight;
 
             // Example: OFM height 8 (M1 7), stride 2, kernel extent 3 and padding 1 plus 0 give 7
             // * 2 + 3 - 1 = 16 input rows.
-            var inputHeight = commandRegisters.OfmHeightM1 * strideTimesY + kernelHeight - horizontalPad;
-            var inputWidth = commandRegisters.OfmWidthM1 * strideTimesX + kernelWidth - verticalPad;
+            var inputHeight = commandRegisters.OfmHeightM1 * strideY + kernelHeight - verticalPad;
+            var inputWidth = commandRegisters.OfmWidthM1 * strideX + kernelWidth - horizontalPad;
             var inputDepth = isDepthwise ? ofmDepth : commandRegisters.IfmDepthM1 + 1;
 
             var (ifmSigned, ifmByteLength) = DecodeActivationType(commandRegisters.IfmPrecision, output: false);
@@ -1995,7 +1995,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // IFM upscale requires unit stride in both directions.
             if(upscale != IfmUpscaleMode.None)
             {
-                if(strideTimesX > 1 || strideTimesY > 1)
+                if(strideX > 1 || strideY > 1)
                 {
                     return false;
                 }
@@ -2026,13 +2026,13 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
 
             this.Log(LogLevel.Debug, "Conv2D configuration: kernel={0}x{1}, stride={2}x{3}, dilation={4}x{5}, output={6}x{7}x{8}",
-                kernelWidth, kernelHeight, strideTimesX, strideTimesY, strideY, strideX, ofmWidth, ofmHeight, ofmDepth);
+                kernelWidth, kernelHeight, strideX, strideY, dilationX, dilationY, ofmWidth, ofmHeight, ofmDepth);
 
             // Kernel extents count dilated positions, and these values are the tap counts. Extent
             // 5 with a factor of 2 gives 3 taps, at 0, 2 and 4. They must match the shape
             // TryGenerateWeightTensor builds.
-            var decodedKernelHeight = (kernelHeight + strideX - 1) / strideX;
-            var decodedKernelWidth = (kernelWidth + strideY - 1) / strideY;
+            var decodedKernelHeight = (kernelHeight + dilationY - 1) / dilationY;
+            var decodedKernelWidth = (kernelWidth + dilationX - 1) / dilationX;
             var decodedDepth = isDepthwise ? 1 : inputDepth;
             var weightsPerFilter = decodedKernelWidth * decodedDepth;
             var filterSize = decodedKernelHeight * weightsPerFilter;
@@ -2054,12 +2054,12 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     {
                         var accumulator = 0L;
 
-                        for(int kernelY = 0; kernelY * strideX < kernelHeight; kernelY++)
+                        for(int kernelY = 0; kernelY * dilationY < kernelHeight; kernelY++)
                         {
-                            for(int kernelX = 0; kernelX * strideY < kernelWidth; kernelX++)
+                            for(int kernelX = 0; kernelX * dilationX < kernelWidth; kernelX++)
                             {
-                                var inputRow = -ifmPadTop + row * strideTimesY + kernelY * strideX;
-                                var inputColumn = -ifmPadLeft + column * strideTimesX + kernelX * strideY;
+                                var inputRow = -ifmPadTop + row * strideY + kernelY * dilationY;
+                                var inputColumn = -ifmPadLeft + column * strideX + kernelX * dilationX;
 
                                 if(inputRow < 0 || inputColumn < 0 || inputRow >= inputHeight || inputColumn >= inputWidth)
                                 {
