@@ -57,7 +57,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 throw new ConstructionException("Ethos-U55 supports 128 or 256 MACs per cycle");
             }
 
-            var shramSizeInKilobytes = (uint)(macsPerCycle == 128 ? 24 : 48);
+            var shramSizeInKilobytes = macsPerCycle == 128 ? 24 : 48;
             sharedBuffer = new byte[shramSizeInKilobytes * 1024];
         }
 
@@ -715,7 +715,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // the last brick are probed as well. Example: depth 20 probes channels 15, 16 and 31.
             if(IsNHCWB16Layout(map) && addressedDepth > 16)
             {
-                var secondBlockStart = (long)addressedDepth - 16;
+                var secondBlockStart = addressedDepth - 16;
 
                 foreach(var channel in new[] { 15, secondBlockStart, secondBlockStart + 15 })
                 {
@@ -732,7 +732,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 + Math.Max(0, maximumColumnOffset) + maximum + GetElementByteLength(map));
             // Adding the element length makes the span cover the last element's bytes. checked
             // lets TryReadFeatureMap report an overflow instead of a wrapped size.
-            return (minimumOffset, checked((long)(maximumOffset - minimumOffset)));
+            return (minimumOffset, checked(maximumOffset - minimumOffset));
         }
 
         /// <summary>
@@ -939,8 +939,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// </summary>
         private long GetFeatureMapByteOffset(FeatureMapTiles tiles, long row, long column, long channel, out int tileNumber)
         {
-            var (tileNumber2x2, tileRow, tileColumn) = tiles.GetTileCoordinates(row, column);
-            tileNumber = tileNumber2x2;
+            (tileNumber, var tileRow, var tileColumn) = tiles.GetTileCoordinates(row, column);
 
             if(tiles.Buffers[tileNumber] == null)
             {
@@ -1603,7 +1602,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // Tables live in the last 2 KB of the shared buffer, in 256-byte slots. Example with
             // 48 KB: slot 7 starts at 48896, so a 512-byte table there would end at 49408, past
             // 49152, and is rejected. A 2048-byte table fits only in slot 0.
-            var tableOffset = (long)(SharedBufferSizeInKilobytes * 1024 - 2048) + lutIndex * 256;
+            var tableOffset = (long)(SharedBufferSizeInKilobytes * 1024 - LutAreaBytes) + lutIndex * LutSlotBytes;
 
             if(tableOffset + tableByteLength > sharedBuffer.Length)
             {
@@ -1857,7 +1856,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     {
                         // Max starts at int.MinValue. A window lying entirely in padding keeps
                         // that value, and the activation stage saturates it to the OFM minimum.
-                        var accumulator = mode == PoolMode.Max ? int.MinValue : (long)0;
+                        var accumulator = mode == PoolMode.Max ? int.MinValue : 0L;
                         var validCount = 0;
 
                         if(mode == PoolMode.ReduceSum)
@@ -1866,9 +1865,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                             // output channel only selects where the sum is written.
                             for(int inputChannel = 0; inputChannel < ifmDepth; inputChannel++)
                             {
-                                var elementValue = GetFeatureMapValue(ifm, row, column, inputChannel);
-
-                                accumulator += elementValue;
+                                accumulator += GetFeatureMapValue(ifm, row, column, inputChannel);
                             }
                         }
                         else
