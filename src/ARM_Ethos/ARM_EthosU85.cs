@@ -689,9 +689,9 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
             var (ofmWidth, ofmHeight, ofmDepth) = GetOfmStripeDimensions();
             var (ifmSigned, ifmByteLength) = DecodeActivationType(commandRegisters.IfmPrecision, false);
-            if((!ifmScalar && !ValidateZeroPoint(ARM_EthosBase.FeatureMap.Ifm, ifmByteLength, ifmSigned)) ||
-                (inputBroadcast && !ValidateZeroPoint(ARM_EthosBase.FeatureMap.Ifm2, ifmByteLength, ifmSigned)) ||
-                !ValidateOutputZeroPoint(ARM_EthosBase.FeatureMap.Ofm, activation))
+            if((!ifmScalar && !ValidateZeroPoint(FeatureMap.Ifm, ifmByteLength, ifmSigned)) ||
+                (inputBroadcast && !ValidateZeroPoint(FeatureMap.Ifm2, ifmByteLength, ifmSigned)) ||
+                !ValidateOutputZeroPoint(FeatureMap.Ofm, activation))
             {
                 return false;
             }
@@ -699,8 +699,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // inputs are recentred to signed values before multiplying.
             if(mode == ElementwiseMode.Mul && ifmByteLength == 2 && !ifmSigned)
             {
-                if(GetZeroPoint(ARM_EthosBase.FeatureMap.Ifm, null) != 0x8000 ||
-                    GetZeroPoint(ARM_EthosBase.FeatureMap.Ifm2, null) != 0x8000)
+                if(GetZeroPoint(FeatureMap.Ifm, null) != 0x8000 ||
+                    GetZeroPoint(FeatureMap.Ifm2, null) != 0x8000)
                 {
                     this.ErrorLog("Unsigned 16-bit multiply requires input zero points of 32768");
                     return false;
@@ -723,12 +723,12 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 {
                     for(var depth = 0L; depth < ofmDepth; ++depth)
                     {
-                        if(!TryGetElementwiseOperand(ARM_EthosBase.FeatureMap.Ifm, ifmBroadcast, height, width, depth, opScalar, out var ifm))
+                        if(!TryGetElementwiseOperand(FeatureMap.Ifm, ifmBroadcast, height, width, depth, opScalar, out var ifm))
                         {
                             return false;
                         }
                         long ifm2 = 0;
-                        if(!unaryMode && !TryGetElementwiseOperand(ARM_EthosBase.FeatureMap.Ifm2, ifm2Broadcast, height, width, depth, opScalar, out ifm2))
+                        if(!unaryMode && !TryGetElementwiseOperand(FeatureMap.Ifm2, ifm2Broadcast, height, width, depth, opScalar, out ifm2))
                         {
                             return false;
                         }
@@ -747,55 +747,55 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                             }
                             break;
                         case ElementwiseMode.Add:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) + ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2);
+                            result = ScaleInput(FeatureMap.Ifm, ifm) + ScaleInput(FeatureMap.Ifm2, ifm2);
                             break;
                         case ElementwiseMode.Sub:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) - ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2);
+                            result = ScaleInput(FeatureMap.Ifm, ifm) - ScaleInput(FeatureMap.Ifm2, ifm2);
                             break;
                         case ElementwiseMode.Min:
-                            result = Math.Min(ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm), ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2));
+                            result = Math.Min(ScaleInput(FeatureMap.Ifm, ifm), ScaleInput(FeatureMap.Ifm2, ifm2));
                             break;
                         case ElementwiseMode.Max:
-                            result = Math.Max(ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm), ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2));
+                            result = Math.Max(ScaleInput(FeatureMap.Ifm, ifm), ScaleInput(FeatureMap.Ifm2, ifm2));
                             break;
                         // LeakyRelu passes non-negative inputs through the IFM scale and applies
                         // the IFM2 scale to negative inputs. The IFM2 scale acts as the slope, so
                         // IFM2 itself is never read.
                         case ElementwiseMode.LeakyRelu:
                             result = ifm >= 0 ?
-                                ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) :
-                                ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm);
+                                ScaleInput(FeatureMap.Ifm, ifm) :
+                                ScaleInput(FeatureMap.Ifm2, ifm);
                             break;
                         case ElementwiseMode.Abs:
-                            var abs = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm);
+                            var abs = ScaleInput(FeatureMap.Ifm, ifm);
                             result = abs < 0 ? -abs : abs;
                             break;
                         // Leading zeros are counted on the 32-bit pattern. For example, 1 gives
                         // 31, 0 gives 32, and any negative value gives 0.
                         case ElementwiseMode.Clz:
-                            result = BitOperations.LeadingZeroCount((uint)ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm));
+                            result = BitOperations.LeadingZeroCount((uint)ScaleInput(FeatureMap.Ifm, ifm));
                             break;
                         // The shift amount is taken modulo 32 from the scaled IFM2. The shift
                         // rounds with the OFM rounding mode and double-round field, and the result
                         // bypasses output scaling.
                         case ElementwiseMode.Shr:
-                            result = RoundedShiftRight(ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm),
-                                (int)(ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) & 31), GetOfmRoundingMode(), commandRegisters.OfmScaleDoubleRound);
+                            result = RoundedShiftRight(ScaleInput(FeatureMap.Ifm, ifm),
+                                (int)(ScaleInput(FeatureMap.Ifm2, ifm2) & 31), GetOfmRoundingMode(), commandRegisters.OfmScaleDoubleRound);
                             rescaleMode = RescaleMode.None;
                             break;
                         case ElementwiseMode.Shl:
                             // Shift in a 64-bit temporary, then narrow to the input width, keeping the sign of a signed IFM.
-                            shifted = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) << (int)(ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) & 31);
+                            shifted = ScaleInput(FeatureMap.Ifm, ifm) << (int)(ScaleInput(FeatureMap.Ifm2, ifm2) & 31);
                             result = ifmByteLength switch { 1 => ifmSigned ? (sbyte)shifted : (byte)shifted, 2 => ifmSigned ? (short)shifted : (ushort)shifted, _ => (int)shifted };
                             rescaleMode = RescaleMode.None;
                             break;
                         case ElementwiseMode.Lsr:
-                            shifted = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm);
+                            shifted = ScaleInput(FeatureMap.Ifm, ifm);
                             // Masking to the input width first stops sign bits from being shifted
                             // in. For example, 8-bit -1 becomes 0xFF, and 0xFF >> 4 gives 0x0F.
                             if(ifmByteLength == 1) shifted &= 0xFF;
                             else if(ifmByteLength == 2) shifted &= 0xFFFF;
-                            result = (uint)shifted >> (int)(ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) & 31);
+                            result = (uint)shifted >> (int)(ScaleInput(FeatureMap.Ifm2, ifm2) & 31);
                             rescaleMode = RescaleMode.None;
                             break;
                         // Division uses raw inputs with identity scales and zero points enforced
@@ -818,31 +818,31 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         // Comparisons produce -1 (all bits set) for true and 0 for false, so bit 0
                         // doubles as the branch condition.
                         case ElementwiseMode.CmpEq:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) == ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) ? -1 : 0;
+                            result = ScaleInput(FeatureMap.Ifm, ifm) == ScaleInput(FeatureMap.Ifm2, ifm2) ? -1 : 0;
                             break;
                         case ElementwiseMode.CmpNe:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) != ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) ? -1 : 0;
+                            result = ScaleInput(FeatureMap.Ifm, ifm) != ScaleInput(FeatureMap.Ifm2, ifm2) ? -1 : 0;
                             break;
                         case ElementwiseMode.CmpGe:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) >= ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) ? -1 : 0;
+                            result = ScaleInput(FeatureMap.Ifm, ifm) >= ScaleInput(FeatureMap.Ifm2, ifm2) ? -1 : 0;
                             break;
                         case ElementwiseMode.CmpGt:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) > ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2) ? -1 : 0;
+                            result = ScaleInput(FeatureMap.Ifm, ifm) > ScaleInput(FeatureMap.Ifm2, ifm2) ? -1 : 0;
                             break;
                         case ElementwiseMode.And:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) & ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2);
+                            result = ScaleInput(FeatureMap.Ifm, ifm) & ScaleInput(FeatureMap.Ifm2, ifm2);
                             break;
                         case ElementwiseMode.Or:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) | ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2);
+                            result = ScaleInput(FeatureMap.Ifm, ifm) | ScaleInput(FeatureMap.Ifm2, ifm2);
                             break;
                         case ElementwiseMode.Xor:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) ^ ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2);
+                            result = ScaleInput(FeatureMap.Ifm, ifm) ^ ScaleInput(FeatureMap.Ifm2, ifm2);
                             break;
                         case ElementwiseMode.Not:
-                            result = ~ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm);
+                            result = ~ScaleInput(FeatureMap.Ifm, ifm);
                             break;
                         case ElementwiseMode.AndNot:
-                            result = ScaleInput(ARM_EthosBase.FeatureMap.Ifm, ifm) & ~ScaleInput(ARM_EthosBase.FeatureMap.Ifm2, ifm2);
+                            result = ScaleInput(FeatureMap.Ifm, ifm) & ~ScaleInput(FeatureMap.Ifm2, ifm2);
                             break;
                         default:
                             throw new UnreachableException();
@@ -873,7 +873,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             return true;
         }
 
-        private bool TryGetElementwiseOperand(ARM_EthosBase.FeatureMap map, int broadcast, long row, long column, long channel, int scalar,
+        private bool TryGetElementwiseOperand(FeatureMap map, int broadcast, long row, long column, long channel, int scalar,
             out long value)
         {
             if(broadcast == (int)BroadcastMode.Scalar)
@@ -981,9 +981,9 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     return false;
                 }
             }
-            if(!HasValidElementwiseLayout(ARM_EthosBase.FeatureMap.Ifm, ifmScalar) ||
-                (!isUnary && !HasValidElementwiseLayout(ARM_EthosBase.FeatureMap.Ifm2, ifm2Scalar)) ||
-                !HasValidElementwiseLayout(ARM_EthosBase.FeatureMap.Ofm, false))
+            if(!HasValidElementwiseLayout(FeatureMap.Ifm, ifmScalar) ||
+                (!isUnary && !HasValidElementwiseLayout(FeatureMap.Ifm2, ifm2Scalar)) ||
+                !HasValidElementwiseLayout(FeatureMap.Ofm, false))
             {
                 return false;
             }
@@ -1005,7 +1005,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// Precision fields checked here are: bits 6..7 format (values above 1 are reserved), bits
         /// 14..15 storage, bits 9..10 reverse, and bits 11..13 transpose.
         /// </summary>
-        private bool HasValidElementwiseLayout(ARM_EthosBase.FeatureMap map, bool scalar)
+        private bool HasValidElementwiseLayout(FeatureMap map, bool scalar)
         {
             var precision = GetPrecision(map);
             if(((precision >> 6) & 0x03) > 1)
@@ -1027,12 +1027,12 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 this.ErrorLog("Scalar {0} requires disabled activation storage", map);
                 return false;
             }
-            if(map != ARM_EthosBase.FeatureMap.Ofm && !scalar && storage == 3)
+            if(map != FeatureMap.Ofm && !scalar && storage == 3)
             {
                 this.ErrorLog("{0} has no activation storage", map);
                 return false;
             }
-            if(map == ARM_EthosBase.FeatureMap.Ofm)
+            if(map == FeatureMap.Ofm)
             {
                 if(((precision >> 9) & 0x03) != 0)
                 {
@@ -1057,9 +1057,9 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             if(commandRegisters.IfmScale == 1 && commandRegisters.IfmScaleShift == 0 &&
                 commandRegisters.Ifm2Scale == 1 && commandRegisters.Ifm2ScaleShift == 0 &&
                 commandRegisters.OfmScale == 1 && commandRegisters.OfmScaleShift == 0 &&
-                GetZeroPoint(ARM_EthosBase.FeatureMap.Ifm, null) == 0 &&
-                GetZeroPoint(ARM_EthosBase.FeatureMap.Ifm2, null) == 0 &&
-                GetZeroPoint(ARM_EthosBase.FeatureMap.Ofm, null) == 0)
+                GetZeroPoint(FeatureMap.Ifm, null) == 0 &&
+                GetZeroPoint(FeatureMap.Ifm2, null) == 0 &&
+                GetZeroPoint(FeatureMap.Ofm, null) == 0)
             {
                 return true;
             }
@@ -1072,7 +1072,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// 8-bit zero points must fit 0..255, unsigned 16-bit ones must be 0 or 0x8000, and wider
         /// unsigned inputs need 0.
         /// </summary>
-        private bool ValidateZeroPoint(ARM_EthosBase.FeatureMap map, int byteLength, bool signed)
+        private bool ValidateZeroPoint(FeatureMap map, int byteLength, bool signed)
         {
             var zeroPoint = GetZeroPoint(map, signed);
             if(signed)
@@ -1097,7 +1097,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// An unsigned output zero point may be up to 255 or exactly 0x8000. A signed one must fit
         /// in a signed byte.
         /// </summary>
-        private bool ValidateOutputZeroPoint(ARM_EthosBase.FeatureMap map, FusedActivation activation)
+        private bool ValidateOutputZeroPoint(FeatureMap map, FusedActivation activation)
         {
             var zeroPoint = GetZeroPoint(map, activation.OutputSigned);
             if(activation.OutputSigned
@@ -1115,17 +1115,17 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         /// unchanged. The width always comes from the IFM precision, which is valid because IFM2 is
         /// required to match it.
         /// </summary>
-        private long ScaleInput(ARM_EthosBase.FeatureMap map, long value)
+        private long ScaleInput(FeatureMap map, long value)
         {
             var (signed, byteLength) = DecodeActivationType(commandRegisters.IfmPrecision, false);
             if(byteLength != 1 && !(byteLength == 2 && signed))
             {
                 return value;
             }
-            var scale = map == ARM_EthosBase.FeatureMap.Ifm ? commandRegisters.IfmScale : commandRegisters.Ifm2Scale;
-            var shift = map == ARM_EthosBase.FeatureMap.Ifm ? commandRegisters.IfmScaleShift : commandRegisters.Ifm2ScaleShift;
-            var doubleRound = map == ARM_EthosBase.FeatureMap.Ifm ? commandRegisters.IfmScaleDoubleRound : commandRegisters.Ifm2ScaleDoubleRound;
-            var roundMode = map == ARM_EthosBase.FeatureMap.Ifm ? commandRegisters.IfmScaleRoundMode : commandRegisters.Ifm2ScaleRoundMode;
+            var scale = map == FeatureMap.Ifm ? commandRegisters.IfmScale : commandRegisters.Ifm2Scale;
+            var shift = map == FeatureMap.Ifm ? commandRegisters.IfmScaleShift : commandRegisters.Ifm2ScaleShift;
+            var doubleRound = map == FeatureMap.Ifm ? commandRegisters.IfmScaleDoubleRound : commandRegisters.Ifm2ScaleDoubleRound;
+            var roundMode = map == FeatureMap.Ifm ? commandRegisters.IfmScaleRoundMode : commandRegisters.Ifm2ScaleRoundMode;
             // Any nonzero input round mode selects truncation toward negative infinity. Zero
             // selects natural rounding.
             var mode = roundMode != 0 ?
@@ -1236,11 +1236,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 this.ErrorLog("Lookup table activations are not implemented for U85 elementwise operations");
                 return false;
             }
-            var outputSigned = IsSigned(ARM_EthosBase.FeatureMap.Ofm);
+            var outputSigned = IsSigned(FeatureMap.Ofm);
             activation = new()
             {
                 ClipRange = clipRange,
-                OutputZeroPoint = GetZeroPoint(ARM_EthosBase.FeatureMap.Ofm, outputSigned),
+                OutputZeroPoint = GetZeroPoint(FeatureMap.Ofm, outputSigned),
                 ClipMinimum = (long)(outputSigned ? unchecked((short)commandRegisters.ActivationMin) :
                     commandRegisters.ActivationMin),
                 ClipMaximum = (long)(outputSigned ? unchecked((short)commandRegisters.ActivationMax) :
@@ -1268,7 +1268,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             return value;
         }
 
-        private bool TryGetFeatureMapValue(ARM_EthosBase.FeatureMap map, long row, long column, long channel, out long value)
+        private bool TryGetFeatureMapValue(FeatureMap map, long row, long column, long channel, out long value)
         {
             value = 0;
             if(!TryGetElementAddress(map, row, column, channel, out var address))
@@ -1315,7 +1315,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             var (_, _, ofmDepth) = GetOfmStripeDimensions();
             // For example, a 40-channel output with a 32-channel step is a partial microblock.
             // That is only allowed for NHWC with a block depth of at most 16.
-            if(ofmDepth % depthStep != 0 && (IsNHCWB16Layout(ARM_EthosBase.FeatureMap.Ofm) || commandRegisters.OfmBlkDepthM1 >= 16))
+            if(ofmDepth % depthStep != 0 && (IsNHCWB16Layout(FeatureMap.Ofm) || commandRegisters.OfmBlkDepthM1 >= 16))
             {
                 this.ErrorLog("OFM channel reverse with a partial microblock requires NHWC and block depth at most 16");
                 return false;
@@ -1325,7 +1325,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
 
         private bool WriteOfmValue(long row, long column, long channel, long value)
         {
-            var ofmPrecision = GetPrecision(ARM_EthosBase.FeatureMap.Ofm);
+            var ofmPrecision = GetPrecision(FeatureMap.Ofm);
             var (ofmWidth, ofmHeight, ofmDepth) = GetOfmStripeDimensions();
             if(ofmWidth == 1 && ofmHeight == 1 && ofmDepth == 1)
             {
@@ -1357,11 +1357,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 break;
             }
 
-            if(!TryGetElementAddress(ARM_EthosBase.FeatureMap.Ofm, row, column, channel, out var address))
+            if(!TryGetElementAddress(FeatureMap.Ofm, row, column, channel, out var address))
             {
                 return false;
             }
-            var byteLength = GetElementByteLength(ARM_EthosBase.FeatureMap.Ofm);
+            var byteLength = GetElementByteLength(FeatureMap.Ofm);
             var bytes = new byte[byteLength];
             WriteValue(bytes, 0, value, byteLength);
             sysbus.WriteBytes(bytes, address);
@@ -1369,7 +1369,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         }
 
 
-        private bool TryGetElementAddress(ARM_EthosBase.FeatureMap map, long row, long column, long channel, out ulong address)
+        private bool TryGetElementAddress(FeatureMap map, long row, long column, long channel, out ulong address)
         {
             address = 0;
 
@@ -1385,7 +1385,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // boundary. Storage 3 has no tiles and always uses base 0.
             if(storage == 0)
             {
-                (tile, tileRow, tileColumn) = ARM_EthosBase.SelectTile2x2(row, column, tensorWidth, tensorDepth, tileHeight1);
+                (tile, tileRow, tileColumn) = SelectTile2x2(row, column, tensorWidth, tensorDepth, tileHeight1);
             }
             else if(storage == 1)
             {
@@ -1718,7 +1718,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 {
                     return false;
                 }
-                if(!ValidateOutputZeroPoint(ARM_EthosBase.FeatureMap.Ofm, activation))
+                if(!ValidateOutputZeroPoint(FeatureMap.Ofm, activation))
                 {
                     return false;
                 }
@@ -1763,7 +1763,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     }
                     for(var depth = 0L; depth < ofmDepth; ++depth)
                     {
-                        if(!TryGetFeatureMapValue(ARM_EthosBase.FeatureMap.Ifm, upperRow, leftColumn, depth, out var topLeft))
+                        if(!TryGetFeatureMapValue(FeatureMap.Ifm, upperRow, leftColumn, depth, out var topLeft))
                         {
                             return false;
                         }
@@ -1771,9 +1771,9 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                         switch(mode)
                         {
                         case ResizeMode.Bilinear:
-                            if(!TryGetFeatureMapValue(ARM_EthosBase.FeatureMap.Ifm, upperRow, rightColumn, depth, out var topRight) ||
-                                !TryGetFeatureMapValue(ARM_EthosBase.FeatureMap.Ifm, lowerRow, leftColumn, depth, out var bottomLeft) ||
-                                !TryGetFeatureMapValue(ARM_EthosBase.FeatureMap.Ifm, lowerRow, rightColumn, depth, out var bottomRight))
+                            if(!TryGetFeatureMapValue(FeatureMap.Ifm, upperRow, rightColumn, depth, out var topRight) ||
+                                !TryGetFeatureMapValue(FeatureMap.Ifm, lowerRow, leftColumn, depth, out var bottomLeft) ||
+                                !TryGetFeatureMapValue(FeatureMap.Ifm, lowerRow, rightColumn, depth, out var bottomRight))
                             {
                                 return false;
                             }
@@ -1789,7 +1789,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                             // half the scale or more.
                             var chosenColumn = 2L * xScaleFraction < xScale ? leftColumn : rightColumn;
                             var chosenRow = 2L * yScaleFraction < yScale ? upperRow : lowerRow;
-                            if(!TryGetFeatureMapValue(ARM_EthosBase.FeatureMap.Ifm, chosenRow, chosenColumn, depth, out scaled))
+                            if(!TryGetFeatureMapValue(FeatureMap.Ifm, chosenRow, chosenColumn, depth, out scaled))
                             {
                                 return false;
                             }
