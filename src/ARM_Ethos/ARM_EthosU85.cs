@@ -881,8 +881,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 value = scalar;
                 return true;
             }
-            return TryGetFeatureMapValue(map, BroadcastIndex(broadcast, row, 1), BroadcastIndex(broadcast, column, 2),
-                BroadcastIndex(broadcast, channel, 4), out value);
+            return TryGetFeatureMapValue(map, BroadcastIndex(broadcast, row, (int)BroadcastMode.Height), BroadcastIndex(broadcast, column, (int)BroadcastMode.Width),
+                BroadcastIndex(broadcast, channel, (int)BroadcastMode.Channel), out value);
         }
 
         /// <summary>
@@ -1013,8 +1013,8 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                 this.ErrorLog("Reserved {0} activation format: 0x{1:X4}", map, precision);
                 return false;
             }
-            var storage = (precision >> 14) & 0x03;
-            if(storage == 2)
+            var storage = (TileStorage)((precision >> 14) & 0x03);
+            if(storage == TileStorage.Chained)
             {
                 this.ErrorLog("Chained {0} storage is not implemented", map);
                 return false;
@@ -1022,12 +1022,12 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // A scalar operand must declare no storage (mode 3), and a memory operand must declare
             // some. The OFM is exempt from the second rule so it can be written to the condition
             // flag only.
-            if(scalar && storage != 3)
+            if(scalar && storage != TileStorage.None)
             {
                 this.ErrorLog("Scalar {0} requires disabled activation storage", map);
                 return false;
             }
-            if(map != FeatureMap.Ofm && !scalar && storage == 3)
+            if(map != FeatureMap.Ofm && !scalar && storage == TileStorage.None)
             {
                 this.ErrorLog("{0} has no activation storage", map);
                 return false;
@@ -1241,10 +1241,10 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             {
                 ClipRange = clipRange,
                 OutputZeroPoint = GetZeroPoint(FeatureMap.Ofm, outputSigned),
-                ClipMinimum = (long)(outputSigned ? unchecked((short)commandRegisters.ActivationMin) :
-                    commandRegisters.ActivationMin),
-                ClipMaximum = (long)(outputSigned ? unchecked((short)commandRegisters.ActivationMax) :
-                    commandRegisters.ActivationMax),
+                ClipMinimum = outputSigned ? unchecked((short)commandRegisters.ActivationMin) :
+                    commandRegisters.ActivationMin,
+                ClipMaximum = outputSigned ? unchecked((short)commandRegisters.ActivationMax) :
+                    commandRegisters.ActivationMax,
                 OutputSigned = outputSigned
             };
             // An empty clip range is rejected only when clipping is enabled.
@@ -1336,24 +1336,23 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
             // Storage mode 3 means the OFM has no activation storage. The value is discarded after
             // the condition flag is updated, which allows comparisons used only for branching.
-            if(((ofmPrecision >> 14) & 0x03) == 3)
+            if((TileStorage)((ofmPrecision >> 14) & 0x03) == TileStorage.None)
             {
                 return true;
             }
 
             var reverse = (ActivationReverse)((ofmPrecision >> 9) & 0x03);
-            var (hardwareWidth, hardwareHeight, hardwareDepth) = GetOfmStripeDimensions();
             // The active reverse mode replaces the selected coordinate with limit - coordinate - 1.
             switch(reverse)
             {
             case ActivationReverse.H:
-                row = hardwareHeight - 1 - row;
+                row = ofmHeight - 1 - row;
                 break;
             case ActivationReverse.W:
-                column = hardwareWidth - 1 - column;
+                column = ofmWidth - 1 - column;
                 break;
             case ActivationReverse.C:
-                channel = hardwareDepth - 1 - channel;
+                channel = ofmDepth - 1 - channel;
                 break;
             }
 
@@ -1373,7 +1372,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
         {
             address = 0;
 
-            var storage = (GetPrecision(map) >> 14) & 0x03;
+            var storage = (TileStorage)((GetPrecision(map) >> 14) & 0x03);
             var (tensorWidth, tensorDepth, _) = GetTensorDimensions(map);
             var tileHeight1 = GetTileHeight1(map);
             long tile = 0;
@@ -1383,11 +1382,11 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             // Storage 0 splits the map into a 2x2 grid of tiles. Storage 1 stacks up to three
             // tiles vertically, testing tile 2 first so its rows are rebased against the second
             // boundary. Storage 3 has no tiles and always uses base 0.
-            if(storage == 0)
+            if(storage == TileStorage.Tile2x2)
             {
                 (tile, tileRow, tileColumn) = SelectTile2x2(row, column, tensorWidth, tensorDepth, tileHeight1);
             }
-            else if(storage == 1)
+            else if(storage == TileStorage.Tile3x1)
             {
                 if(tileRow >= tileHeight1)
                 {
@@ -1400,9 +1399,9 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
                     tile = 1;
                 }
             }
-            else if(storage != 3)
+            else if(storage != TileStorage.None)
             {
-                this.ErrorLog("Unsupported {0} storage mode: {1}", map, storage);
+                this.ErrorLog("Unsupported {0} storage mode: {1}", map, (int)storage);
                 return false;
             }
 
@@ -1859,14 +1858,14 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             {
                 return false;
             }
-            var ifmStorageMode = (ifmPrecision >> 14) & 0x03;
-            if(!Check(ifmStorageMode != 2, "chained IFM storage is not supported") ||
-                !Check(ifmStorageMode != 3, "IFM activation storage is required"))
+            var ifmStorageMode = (TileStorage)((ifmPrecision >> 14) & 0x03);
+            if(!Check(ifmStorageMode != TileStorage.Chained, "chained IFM storage is not supported") ||
+                !Check(ifmStorageMode != TileStorage.None, "IFM activation storage is required"))
             {
                 return false;
             }
-            var ofmStorageMode = (ofmPrecision >> 14) & 0x03;
-            if(!Check(ofmStorageMode != 2, "chained OFM storage is not supported") ||
+            var ofmStorageMode = (TileStorage)((ofmPrecision >> 14) & 0x03);
+            if(!Check(ofmStorageMode != TileStorage.Chained, "chained OFM storage is not supported") ||
                 !Check(((ofmPrecision >> 11) & 0x07) == 0, "OFM transposition is not supported"))
             {
                 return false;
@@ -1880,7 +1879,7 @@ namespace Pelvito.Renode.Peripherals.ARM_Ethos
             }
             var (_, ofmByteLength) = DecodeActivationType(ofmPrecision, true);
             var ofmReverse = (ActivationReverse)((ofmPrecision >> 9) & 0x03);
-            if(!Check(ofmStorageMode == 3 || ofmReverse == ActivationReverse.None ||
+            if(!Check(ofmStorageMode == TileStorage.None || ofmReverse == ActivationReverse.None ||
                     ofmByteLength != 8,
                 "OFM reverse with 64-bit output is not supported"))
             {
